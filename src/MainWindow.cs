@@ -175,7 +175,7 @@ public sealed class MainWindow:Window{
         // The affinity text is parsed as hexadecimal: "1" gives mask 1 (core 0 only), and "F"
         // gives 15 (cores 0 to 3). Input that isn't a number, in the PID box or the mask box, does
         // nothing at all, with no status message.
-        root.Children.Add(Card("TARGET",new WrapPanel{Children={L("PID"),pid,Btn("INSPECT",()=>{if(int.TryParse(pid.Text,out var id))try{var e=engine.Evidence(id);evidence.Text=$"{e.Name} ({e.Pid})\n{e.Path}\nPublisher: {e.Publisher}\nSignature: {e.Signature}\nSHA-256: {e.Sha256}\nCommand: {e.CommandLine}";Fill(modules,engine.Modules(id));}catch(Exception ex){SetStatus(ex.Message,true);}}),L("Priority"),priority,Btn("SET",()=>{if(int.TryParse(pid.Text,out var id)){var r=engine.Priority(id,priority.Text!);SetStatus(r.Message,!r.Success);}}),L("Affinity mask"),affinity,Btn("APPLY",()=>{if(int.TryParse(pid.Text,out var id)&&long.TryParse(affinity.Text,System.Globalization.NumberStyles.HexNumber,null,out var mask)){var r=engine.Affinity(id,mask);SetStatus(r.Message,!r.Success);}})}}));
+        root.Children.Add(Card("TARGET",new WrapPanel{Children={L("PID"),pid,Btn("INSPECT",()=>{if(int.TryParse(pid.Text,out var id))try{var e=engine.Evidence(id);evidence.Text=$"{e.Name} ({e.Pid})\n{e.Path}\nPublisher: {e.Publisher}\nSignature: {e.Signature}\nSHA-256: {e.Sha256}\nCommand: {e.CommandLine}";Fill(modules,engine.Modules(id));}catch(Exception ex){SetStatus(ex.Message,true);}}),L("Priority"),priority,Btn("SET",()=>{if(int.TryParse(pid.Text,out var id)){var r=engine.Priority(id,priority.Text!);SetStatus(r.message,!r.ok);}}),L("Affinity mask"),affinity,Btn("APPLY",()=>{if(int.TryParse(pid.Text,out var id)&&long.TryParse(affinity.Text,System.Globalization.NumberStyles.HexNumber,null,out var mask)){var r=engine.Affinity(id,mask);SetStatus(r.message,!r.ok);}})}}));
         root.Children.Add(Card("SIGNED EXECUTABLE EVIDENCE",evidence));root.Children.Add(Card("LOADED MODULES",moduleGrid,420));return root;
     }
     /// <summary>
@@ -224,7 +224,7 @@ public sealed class MainWindow:Window{
         // Any action string not listed falls to Suspend with true, which is the path RESUME uses.
         // Events are reloaded from the store instead of being appended here, so the history grid
         // matches what was recorded.
-        var result=action switch{"close"=>await engine.Close(row.Pid),"kill"=>await engine.Kill(row.Pid),"tree"=>await engine.Kill(row.Pid,true),"suspend"=>await engine.Suspend(row.Pid),_=>await engine.Suspend(row.Pid,true)};SetStatus(result.Message,!result.Success);Fill(events,SettingsStore.LoadEvents());await Scan(true);}
+        var result=action switch{"close"=>await engine.Close(row.Pid),"kill"=>await engine.Kill(row.Pid,false),"tree"=>await engine.Kill(row.Pid,true),"suspend"=>await engine.Suspend(row.Pid,false),_=>await engine.Suspend(row.Pid,true)};SetStatus(result.message,!result.ok);Fill(events,SettingsStore.LoadEvents());await Scan(true);}
     /// <summary>
     /// The early return covers the case where the dashboard was never built. top and memTop are
     /// null when there are no processes, and the gauge calls below substitute "—" and 0.

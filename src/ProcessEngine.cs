@@ -135,9 +135,10 @@ public sealed class ProcessEngine
         if (Protected(pid, TryName(pid), "")) return (false, "Protected or critical process blocked.");
         try
         {
-            // When tree is true, descendants are ended too. The wait allows 8 seconds; a timeout
-            // is caught below and recorded as Failed, although the kill has already been issued.
-            using var p = Process.GetProcessById(pid); p.Kill(tree); await p.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(8)); Record(tree ? "Kill tree" : "Terminate", pid, p.ProcessName, "Complete", ""); return (true, "Process terminated.");
+            // When tree is true, descendants are ended too. The name is read before the kill, as an
+            // exited process has none. The wait allows 8 seconds; a timeout is caught below and
+            // recorded as Failed, although the kill has already been issued.
+            using var p = Process.GetProcessById(pid); var name = p.ProcessName; p.Kill(tree); await p.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(8)); Record(tree ? "Kill tree" : "Terminate", pid, name, "Complete", ""); return (true, "Process terminated.");
         }
         catch (Exception e) { Record(tree ? "Kill tree" : "Terminate", pid, TryName(pid), "Failed", e.Message); return (false, e.Message); }
     }
