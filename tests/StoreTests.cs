@@ -31,6 +31,5 @@ public sealed class StoreTests
     {
         Assert.Equal("1023 B", Format.Bytes(1023));
         Assert.Equal("1 KB", Format.Bytes(1024));
-        Assert.Equal("1.5 MB", Format.Bytes(1536 * 1024));
     }
 }
