@@ -37,8 +37,8 @@ public sealed class ResourcePetWindow : Window
     public void Update(ProcessSnapshot s)
     {
         var mem = s.TotalMemory == 0 ? 0 : s.UsedMemory * 100.0 / s.TotalMemory; var worst = Math.Max(s.TotalCpu, mem);
-        var color = worst >= 85 ? Color.FromRgb(255, 124, 139) : worst >= 60 ? Color.FromRgb(255, 180, 84) : Color.FromRgb(102, 242, 181);
-        mood.Text = worst >= 85 ? "Overheating!" : worst >= 60 ? "Working hard" : "Relaxed"; mood.Foreground = new SolidColorBrush(color); frame.BorderBrush = new SolidColorBrush(color);
+        var (text, color) = worst >= 85 ? ("Overheating!", Color.FromRgb(255, 124, 139)) : worst >= 60 ? ("Working hard", Color.FromRgb(255, 180, 84)) : ("Relaxed", Color.FromRgb(102, 242, 181));
+        mood.Text = text; mood.Foreground = new SolidColorBrush(color); frame.BorderBrush = new SolidColorBrush(color);
         load.Text = $"CPU {s.TotalCpu:0}% • RAM {mem:0}%";
     }
 }
