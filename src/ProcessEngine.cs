@@ -55,6 +55,7 @@ public sealed class ProcessEngine
             var now = DateTime.Now;
             foreach (var p in Process.GetProcesses())
             {
+                using var process = p;
                 ct.ThrowIfCancellationRequested();
                 try
                 {
@@ -126,6 +127,7 @@ public sealed class ProcessEngine
     {
         // CloseMainWindow only posts a close request; when it returns false the process has no
         // main window, and that text is still recorded and returned with ok set to true.
+        if (Protected(pid, TryName(pid), "")) return (false, "Protected or critical process blocked.");
         return await Action(pid, "Graceful close", p => p.CloseMainWindow() ? "Close requested" : "No closeable main window");
     }
     public async Task<(bool ok, string message)> Kill(int pid, bool tree)
@@ -195,7 +197,7 @@ public sealed class ProcessEngine
     /// <summary>
     /// Returns unknown instead of throwing when the pid has exited or cannot be read.
     /// </summary>
-    static string TryName(int pid) { try { return Process.GetProcessById(pid).ProcessName; } catch { return "unknown"; } }
+    static string TryName(int pid) { try { using var p = Process.GetProcessById(pid); return p.ProcessName; } catch { return "unknown"; } }
     static void Record(string action, int pid, string name, string result, string detail) => SettingsStore.AddEvent(new(DateTime.Now, action, pid, name, result, detail));
     sealed record MetaRow(int Parent, string Command, string User);
     sealed class MetaDto { public int ProcessId { get; set; } public int ParentProcessId { get; set; } public string? CommandLine { get; set; } }
