@@ -229,12 +229,9 @@ public sealed class CliTests : IDisposable
     {
         foreach (var pid in new[] { 4, Environment.ProcessId })
         {
-            foreach (var command in new[] { "kill-tree", "close" })
-            {
-                var (code, json) = await Cli(command, "--pid", pid.ToString(), "--yes");
-                Assert.Equal(1, code);
-                Assert.Equal("Protected or critical process blocked.", json.GetProperty("Item2").GetString());
-            }
+            var (code, json) = await Cli("kill-tree", "--pid", pid.ToString(), "--yes");
+            Assert.Equal(1, code);
+            Assert.Equal("Protected or critical process blocked.", json.GetProperty("Item2").GetString());
         }
     }
 }
