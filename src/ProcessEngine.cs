@@ -106,14 +106,14 @@ public sealed class ProcessEngine
     /// </summary>
     public ProcessEvidence Evidence(int pid)
     {
-        using var p = Process.GetProcessById(pid); string path = ""; string risk = ""; string parent = "";
+        using var p = Process.GetProcessById(pid); string path = ""; string commandLine = ""; string user = "";
         try { path = p.MainModule?.FileName ?? ""; } catch { }
-        risk = "Unavailable without a responsive Windows process metadata provider."; string sig = "Unavailable"; string cert = ""; string hash = "";
+        commandLine = "Unavailable without a responsive Windows process metadata provider."; string sig = "Unavailable"; string cert = ""; string hash = "";
         // CreateFromSignedFile reads the Authenticode signer certificate and throws for unsigned
         // files. The hash is the SHA-256 of the file on disk as uppercase hex, and it is computed
         // even when the signature check fails.
         if (File.Exists(path)) { try { var c = new X509Certificate2(X509Certificate.CreateFromSignedFile(path)); sig = "Signed"; cert = c.GetNameInfo(X509NameType.SimpleName, false); } catch { sig = "Unsigned or unverifiable"; } using var sha = SHA256.Create(); using var s = File.OpenRead(path); hash = Convert.ToHexString(sha.ComputeHash(s)); }
-        return new(pid, p.ProcessName, path, cert, sig, hash, risk, parent, DateTime.Now);
+        return new(pid, p.ProcessName, path, cert, sig, hash, commandLine, user, DateTime.Now);
     }
     public List<ModuleRow> Modules(int pid)
     {
