@@ -245,7 +245,7 @@ public sealed class MainWindow:Window{
     /// The current snapshot is written as indented JSON only when the dialog returns true.
     /// Cancelling writes nothing.
     /// </summary>
-    void Export(){var d=new Microsoft.Win32.SaveFileDialog{FileName=$"ProcessForge-snapshot.json",Filter="JSON|*.json"};if(d.ShowDialog()==true)File.WriteAllText(d.FileName,JsonSerializer.Serialize(snap,new JsonSerializerOptions{WriteIndented=true}));}
+    void Export(){var d=new Microsoft.Win32.SaveFileDialog{FileName="ProcessForge-snapshot.json",Filter="JSON|*.json"};if(d.ShowDialog()==true)File.WriteAllText(d.FileName,JsonSerializer.Serialize(snap,new JsonSerializerOptions{WriteIndented=true}));}
     /// <summary>
     /// Each window-touching callback goes through Dispatcher.Invoke, so it runs on the UI thread.
     /// The exit callback sets allowExit first so CloseApp does not turn the close into a hide.

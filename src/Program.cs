@@ -52,7 +52,7 @@ public static class CliHost
             if (a.Contains("--dry-run") && new[] { "kill", "kill-tree", "suspend", "resume", "priority", "affinity" }.Contains(command))
             {
                 var pid = Pid(a);
-                if (!quiet) Console.WriteLine(JsonSerializer.Serialize(new { success = true, dryRun = true, action = command, pid, detail = command == "priority" ? Opt(a, "--value") : command == "affinity" ? Opt(a, "--mask") : (string?)null, note = "No process state changed." }, new JsonSerializerOptions { WriteIndented = true }));
+                if (!quiet) Console.WriteLine(JsonSerializer.Serialize(new { success = true, dryRun = true, action = command, pid, detail = command == "priority" ? Opt(a, "--value") : command == "affinity" ? Opt(a, "--mask") : null, note = "No process state changed." }, new JsonSerializerOptions { WriteIndented = true }));
                 return 0;
             }
             bool ok = true; object result;
@@ -107,7 +107,7 @@ public static class CliHost
     /// A missing saved snapshot becomes an empty one, so every current process is reported as
     /// started. "exited" lists only PIDs, because the old process records are not kept.
     /// </summary>
-    private static object Compare(ProcessSnapshot old, ProcessSnapshot now) { old ??= new(); var o = old.Processes.Select(x => x.Pid).ToHashSet(); var n = now.Processes.Select(x => x.Pid).ToHashSet(); return new { old = old.Processes.Count, current = now.Processes.Count, started = now.Processes.Where(x => !o.Contains(x.Pid)), exited = o.Except(n) }; }
+    private static object Compare(ProcessSnapshot? old, ProcessSnapshot now) { old ??= new(); var o = old.Processes.Select(x => x.Pid).ToHashSet(); var n = now.Processes.Select(x => x.Pid).ToHashSet(); return new { old = old.Processes.Count, current = now.Processes.Count, started = now.Processes.Where(x => !o.Contains(x.Pid)), exited = o.Except(n) }; }
     /// <summary>
     /// The interval is clamped to 1–3600 seconds and defaults to 5: "--interval 0" gives 1 and
     /// "--interval abc" gives 5. Without --once the loop never ends, overwriting
